@@ -1,0 +1,4 @@
+namespace BraneRo
+{
+    public record ConnectRequest(string TargetId, string PasswordHash);
+}

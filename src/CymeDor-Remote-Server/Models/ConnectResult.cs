@@ -1,0 +1,8 @@
+namespace BraneRo
+{
+    public record ConnectResult(
+        bool Success,
+        string? Error,
+        string? SessionId,
+        TurnCredentials? Turn);
+}

@@ -1,0 +1,8 @@
+namespace BraneRo
+{
+    public record IceCandidateMessage(
+        string SessionId,
+        string Candidate,
+        string? SdpMid,
+        int? SdpMLineIndex);
+}

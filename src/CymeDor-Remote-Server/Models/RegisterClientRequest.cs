@@ -1,0 +1,4 @@
+namespace BraneRo
+{
+    public record RegisterClientRequest(string PersistentId, string PasswordHash);
+}

@@ -1,0 +1,4 @@
+namespace BraneRo
+{
+    public record SdpMessage(string SessionId, string Type, string Sdp);
+}

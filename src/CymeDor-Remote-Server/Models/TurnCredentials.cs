@@ -1,0 +1,8 @@
+namespace BraneRo
+{
+    public record TurnCredentials(
+        string Username,
+        string Password,
+        string[] Urls,
+        long ExpiresAtUnix);
+}
