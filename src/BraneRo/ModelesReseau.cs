@@ -6,8 +6,8 @@ namespace BraneRo;
 
 public static class ServeurConfig
 {
-    public const string UrlBase = "https://remote.example";
-    public const string UrlHubSignalisation = "https://remote.example/hub/signaling";
+    public static string UrlBase => Environment.GetEnvironmentVariable("CYMEDOR_URL_BASE") ?? "https://remote.example";
+    public static string UrlHubSignalisation => UrlBase + "/hub/signaling";
 }
 
 public enum TypeCompte

@@ -16,7 +16,7 @@ namespace BraneRo
 
     public static class MiseAJourVerificateur
     {
-        private const string UrlVersionJson = "https://remote.example/version.json";
+        private static string UrlVersionJson => ServeurConfig.UrlBase + "/version.json";
 
         public static async Task<ResultatVerificationMiseAJour> VerifierAsync(
             string cleApplication,
