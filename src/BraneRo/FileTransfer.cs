@@ -168,7 +168,12 @@ public class TransfertRecepteur
     {
         TerminerFichierCourantSiOuvert();
 
-        string cheminCible = Path.Combine(_dossierDestination, entete.CheminRelatif);
+        string cheminCible = Path.GetFullPath(Path.Combine(_dossierDestination, entete.CheminRelatif));
+        string relatif = Path.GetRelativePath(_dossierDestination, cheminCible);
+        if (Path.IsPathRooted(relatif) || relatif == ".." || relatif.StartsWith(".." + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+        {
+            throw new InvalidDataException("Chemin de fichier hors du dossier de destination.");
+        }
         string? dossierCible = Path.GetDirectoryName(cheminCible);
         if (!string.IsNullOrEmpty(dossierCible))
         {

@@ -58,6 +58,20 @@ public class TransfertTests : IDisposable
     }
 
     [Fact]
+    public void Chemin_sortant_de_la_destination_refuse()
+    {
+        string destination = Path.Combine(_temp, "dest");
+        var recepteur = new TransfertRecepteur(destination);
+        string? erreur = null;
+        recepteur.Erreur += message => erreur = message;
+
+        recepteur.TraiterMessage(false, Encoding.UTF8.GetBytes("FICHIER:{\"TransfertId\":\"t\",\"CheminRelatif\":\"../dehors.txt\",\"Taille\":0}"));
+
+        Assert.False(File.Exists(Path.Combine(_temp, "dehors.txt")));
+        Assert.NotNull(erreur);
+    }
+
+    [Fact]
     public async Task Annulation_garde_les_fichiers_recus_et_supprime_le_fichier_partiel()
     {
         byte[] contenu = File.ReadAllBytes(Creer("racine/a.bin", 40_000));
