@@ -9,9 +9,9 @@ public record FinTransfert(string TransfertId);
 /// <summary>
 /// Transfert de fichiers/dossier entre l'hôte et le client via un canal de transfert.
 /// Chaque texte commence par un préfixe de type (TRANSFERT:, FICHIER:, FIN:, ANNULE:) suivi
-/// de JSON ; lorsque c'est un bloc binaire de contenu, les donnes brutes suivent directement
-/// sans prfixe. L'expditeur attend que le tampon du canal se vide avant d'envoyer, pour ne pas
-/// remplir la mmoire mme sur des fichiers trs volumineux.
+/// de JSON ; lorsque c'est un bloc binaire de contenu, les données brutes suivent directement
+/// sans préfixe. L'expéditeur attend que le tampon du canal se vide avant d'envoyer, pour ne pas
+/// remplir la mémoire même sur des fichiers très volumineux.
 /// </summary>
 public class TransfertEmetteur
 {
@@ -19,8 +19,8 @@ public class TransfertEmetteur
     private const ulong SeuilBufferMax = 1_000_000; // reprend l'envoi quand le tampon est repassé sous 1 Mo
 
     /// <summary>
-    /// Envoie un fichier ou l'intgralit d'un dossier. La progression est rapportée via le
-    /// rappel fourni, avec le nombre d'octets transfrs et le total attendu.
+    /// Envoie un fichier ou l'intégralité d'un dossier. La progression est rapportée via le
+    /// rappel fourni, avec le nombre d'octets transférés et le total attendu.
     /// </summary>
     public async Task EnvoyerAsync(ICanalTransfert canal, string cheminRacine, Action<long, long>? progression = null, CancellationToken ct = default)
     {
@@ -89,10 +89,10 @@ public class TransfertEmetteur
 }
 
 /// <summary>
-/// Rception d'un transfert : recrit l'arborescence transfre sous un dossier de destination.
+/// Réception d'un transfert : réécrit l'arborescence transférée sous un dossier de destination.
 /// Les étapes (démarrage, progression, fin, erreur) sont signalées par des événements,
 /// ce qui permet d'afficher un indicateur au niveau de la fenêtre sans
-/// que le rcepteur ne connaisse l'interface graphique.
+/// que le récepteur ne connaisse l'interface graphique.
 /// </summary>
 public class TransfertRecepteur
 {
@@ -104,13 +104,13 @@ public class TransfertRecepteur
     private long _tailleTotaleAttendue;
     private string? _dossierRacineCourante;
 
-    /// <summary>Dclench avec le nom du dossier ou du fichier racine.</summary>
+    /// <summary>Déclenché avec le nom du dossier ou du fichier racine.</summary>
     public event Action<string>? TransfertDemarre;
-    /// <summary>Octets reus et taille totale attendue.</summary>
+    /// <summary>Octets reçus et taille totale attendue.</summary>
     public event Action<long, long>? Progression;
-    /// <summary>Dclench avec le chemin du dossier du transfert.</summary>
+    /// <summary>Déclenché avec le chemin du dossier du transfert.</summary>
     public event Action<string>? TransfertTermine;
-    /// <summary>Dclench si l'expditeur annule ou si une erreur survient en cours d'criture.</summary>
+    /// <summary>Déclenché si l'expéditeur annule ou si une erreur survient en cours d'écriture.</summary>
     public event Action<string>? Erreur;
 
     public TransfertRecepteur(string dossierDestination)
@@ -187,7 +187,7 @@ public class TransfertRecepteur
         _fluxCourant = new FileStream(cheminCible, FileMode.Create, FileAccess.Write);
         _octetsRestantsFichierCourant = entete.Taille;
 
-        // Fichier vide : on le cre mais rien n'est crit ensuite, on le clt aussitt.
+        // Fichier vide : on le crée mais rien n'est écrit ensuite, on le clôt aussitôt.
         if (entete.Taille == 0)
         {
             TerminerFichierCourantSiOuvert();
@@ -196,7 +196,7 @@ public class TransfertRecepteur
 
     private void EcrireBloc(byte[] donnees)
     {
-        if (_fluxCourant is null) return; // fichier vide dj termin, aucun bloc attendu
+        if (_fluxCourant is null) return; // fichier vide déjà terminé, aucun bloc attendu
 
         int aEcrire = (int)Math.Min(donnees.Length, _octetsRestantsFichierCourant);
         _fluxCourant.Write(donnees, 0, aEcrire);
@@ -217,10 +217,10 @@ public class TransfertRecepteur
         _fluxCourant = null;
     }
 
-    // Ne supprime JAMAIS le transfert entier : sinon, si l'expditeur envoie ANNULE:
-    // (coupure de rseau, redmarrage), tous les fichiers dj reus encore valides disparaissent
-    // sans moyen de les rcuprer mme s'ils s'taient correctement enregistrs jusqu' l'chec.
-    // On s'arrte au fichier en cours d'criture, ses prdcesseurs restent en place.
+    // Ne supprime JAMAIS le transfert entier : sinon, si l'expéditeur envoie ANNULE:
+    // (coupure de réseau, redémarrage), tous les fichiers déjà reçus encore valides disparaissent
+    // sans moyen de les récupérer même s'ils s'étaient correctement enregistrés jusqu'à l'échec.
+    // On s'arrête au fichier en cours d'écriture, ses prédécesseurs restent en place.
     private void AnnulerFichierEnCours()
     {
         bool fichierEnCours = _fluxCourant is not null;

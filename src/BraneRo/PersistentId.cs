@@ -21,8 +21,8 @@ public static class PersistentIdGenerator
 }
 
 /// <summary>
-/// Greffon d'enrlement sans surveillance : persiste l'identifiant du poste et un
-/// secret dans ProgramData (zone common_appdata) pour que les applications CymeDorRemote
+/// Greffon d'enrôlement sans surveillance : persiste l'identifiant du poste et un
+/// secret dans ProgramData (dossier CommonApplicationData) pour que les applications CymeDorRemote
 /// les retrouvent au démarrage.
 /// </summary>
 public static class UnattendedCredentialStore

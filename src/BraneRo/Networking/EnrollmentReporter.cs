@@ -7,7 +7,7 @@ public record EnrollmentResult(bool Succes, string CodeErreur);
 /// <summary>
 /// Signale au serveur un événement d'enrôlement d'un poste "sans surveillance", puis
 /// ferme la connexion. Contrairement au SignalingClient, cette connexion
-/// n'a pas vocation  rester ouverte.
+/// n'a pas vocation à rester ouverte.
 /// </summary>
 public static class EnrollmentReporter
 {

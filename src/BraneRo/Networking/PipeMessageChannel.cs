@@ -11,9 +11,9 @@ public record PipeMessage(
     IceCandidateMessage? Ice = null);
 
 /// <summary>
-/// Chaque message est envoy comme une ligne JSON sur le flux du pipe nomm
-/// (un par ligne, dlimit par '\n') pour qu'un simple ReadLineAsync cot rception
-/// suffise  dcouper les messages sans logique de trame complexe.
+/// Chaque message est envoyé comme une ligne JSON sur le flux du pipe nommé
+/// (un par ligne, délimité par '\n') pour qu'un simple ReadLineAsync côté réception
+/// suffise à découper les messages sans logique de trame complexe.
 /// </summary>
 public static class PipeMessageChannel
 {

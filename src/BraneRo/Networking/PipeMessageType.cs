@@ -2,7 +2,7 @@ namespace BraneRo.Networking;
 
 using System.Text.Json;
 
-// OSS — 파이프 메시지 타입 상수
+// Types des messages échangés sur le pipe (valeurs de PipeMessage.Type).
 public static class PipeMessageType
 {
     public const string DemarrerSession = "DemarrerSession";

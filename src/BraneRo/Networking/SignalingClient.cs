@@ -3,9 +3,9 @@ using Microsoft.AspNetCore.SignalR.Client;
 namespace BraneRo.Networking;
 
 /// <summary>
-/// Client SignalR commun aux deux applications (htte et client) : les deux se
-/// connectent au mme serveur de signalisation et changent le mme vocabulaire
-/// (enregistrement, offre/rponse SDP, candidats ICE, fin de session).
+/// Client SignalR commun aux deux applications (hôte et client) : les deux se
+/// connectent au même serveur de signalisation et échangent le même vocabulaire
+/// (enregistrement, offre/réponse SDP, candidats ICE, fin de session).
 /// </summary>
 public class SignalingClient : IAsyncDisposable
 {
