@@ -1,8 +1,4 @@
-using System.Text.Json;
-
 namespace BraneRo;
-#pragma warning disable CS8601 
-#pragma warning disable CS8618
 
 public static class ServeurConfig
 {

@@ -37,8 +37,7 @@ public static class EnrollmentReporter
         try
         {
             await connexion.StartAsync();
-            var reponse = await connexion.InvokeAsync<EnrollmentResult>("RegisterUnattendedEnrollment", persistentId);
-            return reponse;
+            return await connexion.InvokeAsync<EnrollmentResult>("RegisterUnattendedEnrollment", persistentId);
         }
         finally
         {

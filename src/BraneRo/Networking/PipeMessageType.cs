@@ -1,7 +1,5 @@
 namespace BraneRo.Networking;
 
-using System.Text.Json;
-
 // Types des messages échangés sur le pipe (valeurs de PipeMessage.Type).
 public static class PipeMessageType
 {
